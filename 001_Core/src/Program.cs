@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FocusGuard.Core;
 
 internal class Program
@@ -18,7 +19,7 @@ internal class Program
         var whitelisted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (args.Length > 1)
         {
-            foreach (var item in args[1].Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            foreach (var item in args[1].Split(',').Select(entry => entry.Trim()).Where(entry => entry.Length > 0))
             {
                 whitelisted.Add(item.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
                     ? item[..^4]

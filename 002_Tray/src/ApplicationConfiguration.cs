@@ -13,6 +13,8 @@ internal static class ApplicationConfiguration
         // Visual styles and the text rendering default must be set before any window is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -476,8 +476,8 @@ internal static class NativeMethods
         uint dwEventThread,
         uint dwmsEventTime);
 
-    internal static readonly nint HWND_TOPMOST = new(-1);
-    internal static readonly nint HWND_NOTOPMOST = new(-2);
+    internal static readonly nint HWND_TOPMOST = -1;
+    internal static readonly nint HWND_NOTOPMOST = -2;
 
     internal const uint EVENT_SYSTEM_FOREGROUND = 0x0003;
     internal const uint WINEVENT_OUTOFCONTEXT = 0x0000;

@@ -20,7 +20,8 @@ internal sealed class AppConfig
     [JsonIgnore]
     public IReadOnlyCollection<string> WhitelistSet =>
         Whitelist
-            .Split(',', System.StringSplitOptions.TrimEntries | System.StringSplitOptions.RemoveEmptyEntries)
+            .Split(',')
+            .Select(value => value.Trim())
             .Select(value => value.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase)
                 ? value[..^4]
                 : value)
@@ -131,7 +132,8 @@ internal sealed class GuardProfile
     [JsonIgnore]
     public IReadOnlyCollection<string> WhitelistSet =>
         Whitelist
-            .Split(',', System.StringSplitOptions.TrimEntries | System.StringSplitOptions.RemoveEmptyEntries)
+            .Split(',')
+            .Select(value => value.Trim())
             .Select(value => value.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase)
                 ? value[..^4]
                 : value)

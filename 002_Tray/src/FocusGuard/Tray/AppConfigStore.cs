@@ -71,8 +71,16 @@ internal static class AppConfigStore
         // The whole file is written to a sibling temp file first, so the real config is replaced
         // in one step and a crash cannot leave it half written.
         File.WriteAllText(tempPath, json);
-        // Overwrite is true so the temp file replaces an existing config.
-        File.Move(tempPath, ConfigPath, true);
+        // File.Replace swaps the temp file in for an existing config in one step. On first run
+        // there is nothing to replace, so the temp file is moved into place.
+        if (File.Exists(ConfigPath))
+        {
+            File.Replace(tempPath, ConfigPath, null);
+        }
+        else
+        {
+            File.Move(tempPath, ConfigPath);
+        }
     }
 
     /// <summary>
