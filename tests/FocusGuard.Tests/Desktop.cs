@@ -36,6 +36,12 @@ internal sealed class Desktop : IDisposable
     {
         var process = Process.Start(Path.Combine(Folder, name), "600")!;
         _processes.Add(process);
+        // Until the new process has run its program, Mono names it after the program that started it.
+        if (!Wait.Until(() => Process.GetProcessById(process.Id).ProcessName == name))
+        {
+            throw new TimeoutException($"{name} did not start.");
+        }
+
         return process;
     }
 
