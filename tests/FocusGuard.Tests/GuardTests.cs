@@ -98,4 +98,20 @@ public sealed class GuardTests : IDisposable
         Assert.False(_guard.IsRunning);
         Assert.Empty(_restores);
     }
+
+    [Fact]
+    public void PanicHotkeyStopsTheGuardEachTimeItRuns()
+    {
+        for (var run = 0; run < 2; run++)
+        {
+            StartGuard();
+            Desktop.Send("keys 6 123");
+            Assert.True(Wait.Until(() => !_guard.IsRunning), "The hotkey did not stop the guard.");
+            Assert.True(Wait.Until(() => _status.Count(message => message == "Guard stopped.") == run + 1), "No stop message.");
+
+            Desktop.Foreground(_notepad);
+            Desktop.Settle();
+            Assert.Empty(_restores);
+        }
+    }
 }

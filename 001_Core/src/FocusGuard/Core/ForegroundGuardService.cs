@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Timers;
 using System.Runtime.InteropServices;
 
@@ -62,6 +63,9 @@ public sealed class ForegroundGuardService : IDisposable
     /// </summary>
     private readonly NativeMethods.WinEventDelegate _callback;
     private readonly System.Timers.Timer _refreshTimer;
+    private const int PanicHotkeyId = 1;
+    private Thread? _hotkeyThread;
+    private uint _hotkeyThreadId;
     private nint _hook = IntPtr.Zero;
     private nint _protectedMainWindow = IntPtr.Zero;
     private DateTime _lastRestore = DateTime.MinValue;
@@ -127,6 +131,7 @@ public sealed class ForegroundGuardService : IDisposable
             PublishMissingProtectedWindowStatus();
         }
 
+        StartPanicHotkey();
         _refreshTimer.Start();
 
         Publish($"Guard started for '{_protectedProcess}'. Panic hotkey: Ctrl+Shift+F12");
@@ -134,6 +139,8 @@ public sealed class ForegroundGuardService : IDisposable
 
     public void Stop()
     {
+        StopPanicHotkey();
+
         if (_hook != IntPtr.Zero)
         {
             NativeMethods.UnhookWinEvent(_hook);
@@ -150,6 +157,77 @@ public sealed class ForegroundGuardService : IDisposable
         Stop();
         _refreshTimer.Dispose();
         GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    /// Registers Ctrl+Shift+F12 with no window, so WM_HOTKEY is posted to the guard's own thread
+    /// that registered it. Returns once that thread has tried, so a Stop right after Start finds it.
+    /// </summary>
+    private void StartPanicHotkey()
+    {
+        using var tried = new ManualResetEventSlim();
+        var registered = false;
+        _hotkeyThread = new Thread(() =>
+        {
+            _hotkeyThreadId = NativeMethods.GetCurrentThreadId();
+            registered = NativeMethods.RegisterHotKey(
+                IntPtr.Zero,
+                PanicHotkeyId,
+                NativeMethods.MOD_CONTROL | NativeMethods.MOD_SHIFT | NativeMethods.MOD_NOREPEAT,
+                NativeMethods.VK_F12);
+            tried.Set();
+            if (!registered)
+            {
+                return;
+            }
+
+            // Waits for the hotkey, or for the WM_QUIT that Stop posts, for which GetMessage
+            // returns 0.
+            NativeMethods.MSG message;
+            while (NativeMethods.GetMessage(out message, IntPtr.Zero, 0, 0) > 0)
+            {
+                if (message.message == NativeMethods.WM_HOTKEY)
+                {
+                    break;
+                }
+            }
+
+            // Only the registering thread can unregister a hotkey that has no window.
+            NativeMethods.UnregisterHotKey(IntPtr.Zero, PanicHotkeyId);
+            if (message.message == NativeMethods.WM_HOTKEY)
+            {
+                Stop();
+            }
+        })
+        {
+            IsBackground = true,
+            Name = "FocusGuard panic hotkey"
+        };
+        _hotkeyThread.Start();
+        tried.Wait();
+
+        if (!registered)
+        {
+            _hotkeyThread = null;
+            Publish("Panic hotkey Ctrl+Shift+F12 is held by another program. The guard runs without it.");
+        }
+    }
+
+    /// <summary>
+    /// Ends the hotkey thread and waits until it has unregistered the hotkey. When the hotkey
+    /// itself calls Stop, its thread is already leaving.
+    /// </summary>
+    private void StopPanicHotkey()
+    {
+        var thread = _hotkeyThread;
+        _hotkeyThread = null;
+        if (thread == null || thread == Thread.CurrentThread)
+        {
+            return;
+        }
+
+        NativeMethods.PostThreadMessage(_hotkeyThreadId, NativeMethods.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
+        thread.Join();
     }
 
     /// <summary>
@@ -486,6 +564,24 @@ internal static class NativeMethods
     internal const uint SWP_NOMOVE = 0x0002;
     internal const uint SWP_NOSIZE = 0x0001;
     internal const uint SWP_NOACTIVATE = 0x0010;
+    internal const uint MOD_CONTROL = 0x0002;
+    internal const uint MOD_SHIFT = 0x0004;
+    internal const uint MOD_NOREPEAT = 0x4000;
+    internal const uint VK_F12 = 0x7B;
+    internal const uint WM_QUIT = 0x0012;
+    internal const uint WM_HOTKEY = 0x0312;
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MSG
+    {
+        public nint hwnd;
+        public uint message;
+        public nint wParam;
+        public nint lParam;
+        public uint time;
+        public int ptX;
+        public int ptY;
+    }
 
     [DllImport("user32.dll")]
     internal static extern nint SetWinEventHook(
@@ -534,4 +630,16 @@ internal static class NativeMethods
         int cy,
         uint uFlags
     );
+
+    [DllImport("user32.dll", SetLastError = true)]
+    internal static extern bool RegisterHotKey(nint hWnd, int id, uint fsModifiers, uint vk);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    internal static extern bool UnregisterHotKey(nint hWnd, int id);
+
+    [DllImport("user32.dll")]
+    internal static extern int GetMessage(out MSG lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    internal static extern bool PostThreadMessage(uint idThread, uint Msg, nint wParam, nint lParam);
 }
