@@ -46,6 +46,7 @@ public sealed class CoreProgramTests
 
             guard.StandardInput.WriteLine();
             Assert.True(guard.WaitForExit(20000), "ENTER did not end the guard.");
+            // Without a time-out, WaitForExit also waits for the last redirected output lines.
             guard.WaitForExit();
 
             var restores = output.Where(line => line.Contains("Focus restored")).ToList();

@@ -19,10 +19,10 @@ internal sealed class Desktop : IDisposable
     static Desktop()
     {
         Directory.CreateDirectory(Folder);
+        // File.Copy keeps the execute bits of /bin/sleep.
         foreach (var name in new[] { "game", "notepad", "explorer" })
         {
             File.Copy("/bin/sleep", Path.Combine(Folder, name));
-            Process.Start("chmod", $"+x {Path.Combine(Folder, name)}")!.WaitForExit();
         }
 
         // The stand-in reads this variable when the process installs its first hook.
