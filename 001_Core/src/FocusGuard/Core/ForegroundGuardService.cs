@@ -63,6 +63,11 @@ public sealed class ForegroundGuardService : IDisposable
     /// </summary>
     private readonly NativeMethods.WinEventDelegate _callback;
     private readonly System.Timers.Timer _refreshTimer;
+    /// <summary>
+    /// Guards the protected window handle and the missing-window status, which the timer's pool
+    /// thread and the hook's thread both read and write.
+    /// </summary>
+    private readonly object _sync = new();
     private const int PanicHotkeyId = 1;
     private Thread? _hotkeyThread;
     private uint _hotkeyThreadId;
@@ -125,8 +130,9 @@ public sealed class ForegroundGuardService : IDisposable
             throw new InvalidOperationException("Unable to install foreground event hook.");
         }
 
-        // A missing window is reported, not treated as an error. The timer keeps looking for it.
-        if (_protectedMainWindow == IntPtr.Zero)
+        // A missing window is reported when the pause option is on, not treated as an error. The
+        // timer keeps looking for it.
+        if (_protectedMainWindow == IntPtr.Zero && _options.PauseWhenProtectedWindowMissing)
         {
             PublishMissingProtectedWindowStatus();
         }
@@ -248,22 +254,29 @@ public sealed class ForegroundGuardService : IDisposable
     private void RefreshProtectedWindow()
     {
         var currentWindow = FindProtectedMainWindow();
-        if (currentWindow != IntPtr.Zero)
+        lock (_sync)
         {
-            if (_isWaitingForProtectedWindow)
+            if (currentWindow != IntPtr.Zero)
             {
-                Publish($"Protected window for '{_protectedProcess}' found. Guard resumed.");
-                _isWaitingForProtectedWindow = false;
-            }
-            // Always takes the newest handle, since the process may have recreated its main
-            // window.
-            _protectedMainWindow = currentWindow;
-            return;
-        }
+                if (_isWaitingForProtectedWindow)
+                {
+                    Publish($"Protected window for '{_protectedProcess}' found. Guard resumed.");
+                    _isWaitingForProtectedWindow = false;
+                }
+                // Takes the newest handle only once the recorded window is gone, since the process
+                // may have recreated its main window. A window the process focused itself stays.
+                if (_protectedMainWindow == IntPtr.Zero || !NativeMethods.IsWindow(_protectedMainWindow))
+                {
+                    _protectedMainWindow = currentWindow;
+                }
 
-        if (_options.PauseWhenProtectedWindowMissing)
-        {
-            PublishMissingProtectedWindowStatus();
+                return;
+            }
+
+            if (_options.PauseWhenProtectedWindowMissing)
+            {
+                PublishMissingProtectedWindowStatus();
+            }
         }
     }
 
@@ -273,15 +286,19 @@ public sealed class ForegroundGuardService : IDisposable
     /// </summary>
     private IntPtr FindProtectedMainWindow()
     {
+        var window = IntPtr.Zero;
         foreach (var process in Process.GetProcessesByName(_protectedProcess))
         {
-            if (process.MainWindowHandle != IntPtr.Zero)
+            using (process)
             {
-                return process.MainWindowHandle;
+                if (window == IntPtr.Zero)
+                {
+                    window = process.MainWindowHandle;
+                }
             }
         }
 
-        return IntPtr.Zero;
+        return window;
     }
 
     private void WinEventProc(
@@ -315,7 +332,11 @@ public sealed class ForegroundGuardService : IDisposable
         // it is not the main window.
         if (stolenByProcess.Equals(_protectedProcess, StringComparison.OrdinalIgnoreCase))
         {
-            _protectedMainWindow = hwnd;
+            lock (_sync)
+            {
+                _protectedMainWindow = hwnd;
+            }
+
             return;
         }
 
@@ -332,13 +353,16 @@ public sealed class ForegroundGuardService : IDisposable
             return;
         }
 
-        // No restore is attempted while the protected window is missing.
-        if (!TryEnsureProtectedWindow())
+        lock (_sync)
         {
-            return;
-        }
+            // No restore is attempted while the protected window is missing.
+            if (!TryEnsureProtectedWindow())
+            {
+                return;
+            }
 
-        RestoreFocus(stolenByProcess);
+            RestoreFocus(stolenByProcess);
+        }
     }
 
     private void RestoreFocus(string stolenBy)
