@@ -96,7 +96,7 @@ internal sealed class AppConfig
 
         if (string.IsNullOrWhiteSpace(ReleaseChannel))
         {
-            ReleaseChannel = "stable";
+            ReleaseChannel = AppIdentity.DefaultReleaseChannel;
         }
 
         AutoCheckUpdates = true;
@@ -104,7 +104,7 @@ internal sealed class AppConfig
     }
 
     public string UpdateEndpoint { get; set; } = AppIdentity.DefaultUpdateEndpoint;
-    public string ReleaseChannel { get; set; } = "stable";
+    public string ReleaseChannel { get; set; } = AppIdentity.DefaultReleaseChannel;
     public string LastKnownGoodVersion { get; set; } = "";
     public bool AutoCheckUpdates { get; set; } = true;
     public bool RequireLatestVersion { get; set; } = true;
